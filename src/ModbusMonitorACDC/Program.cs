@@ -1,0 +1,18 @@
+using System;
+using System.Windows.Forms;
+using System.Data.SqlClient;
+
+namespace Debug_UART {
+    static class Program {
+        /// <summary>
+        /// 해당 애플리케이션의 주 진입점입니다.
+        /// </summary>
+        [STAThread]
+        static void Main() {
+            
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Uart_Debug());
+        }
+    }
+}
