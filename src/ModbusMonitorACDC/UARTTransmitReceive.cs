@@ -177,7 +177,7 @@ namespace Debug_UART {
             Buff = new byte[4096];
         }
 
-        public void Block_Read(int Channel, int Addr, int Num, int Index, string PrintOut) {
+        public void Block_Read(int Channel, int Addr, int Num, int Index, ref string PrintOut) {
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
                 return;
@@ -206,7 +206,7 @@ namespace Debug_UART {
             }
         }
 
-        public void Block_Write(int Channel, int Addr, int Num, int Index, ushort[] Data, string PrintOut) {
+        public void Block_Write(int Channel, int Addr, int Num, int Index, ushort[] Data, ref string PrintOut) {
             int i;
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
@@ -241,7 +241,7 @@ namespace Debug_UART {
             }
         }
 
-        public void Bytes_TX(int Channel, int Addr, int Num_Byte, byte[] Data, string PrintOut) {
+        public void Bytes_TX(int Channel, int Addr, int Num_Byte, byte[] Data, ref string PrintOut) {
             int i;
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
@@ -261,7 +261,7 @@ namespace Debug_UART {
             }
         }
 
-        public void MFR_Block_Read(int Channel, int Addr, int Num, int Index, string PrintOut) {
+        public void MFR_Block_Read(int Channel, int Addr, int Num, int Index, ref string PrintOut) {
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
                 return;
@@ -290,7 +290,7 @@ namespace Debug_UART {
             }
         }
 
-        public void MFR_Block_Write(int Channel, int Addr, int Num, int Index, ushort[] Data, string PrintOut) {
+        public void MFR_Block_Write(int Channel, int Addr, int Num, int Index, ushort[] Data, ref string PrintOut) {
             int i;
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
@@ -325,7 +325,7 @@ namespace Debug_UART {
             }
         }
 
-        public void CMD_CH_Write_One(int Channel, int Addr, int Message, int Index, float Data_In, string PrintOut) {
+        public void CMD_CH_Write_One(int Channel, int Addr, int Message, int Index, float Data_In, ref string PrintOut) {
             if (((Interface_TXRX[Channel].Req_TXRX) || (Interface_TXRX[Channel].Flag_TXRX_End))) {
                 PrintOut += "\r\n" + System.DateTime.Now.ToString("HH:mm:ss.fff") + "   : read-write channel busy!";
                 return;
@@ -349,7 +349,7 @@ namespace Debug_UART {
                         } else {
                             Interface_TXRX[Channel].Frame_TX.Header.Index = Index;
                             Interface_TXRX[Channel].Frame_TX.Len_Data = 4;
-                            Interface_TXRX[Channel].Frame_TX.Data = float2byte(Data_In);
+                            float2byte(Data_In).CopyTo(Interface_TXRX[Channel].Frame_TX.Data, 0);
                             Interface_TXRX[Channel].Req_TXRX = true;
                         }
                     }
