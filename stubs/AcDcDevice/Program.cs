@@ -63,7 +63,7 @@ namespace AcDcDevice {
                     Reply.Add((byte)(Bank[Index + i] >> 8));
                     Reply.Add((byte)Bank[Index + i]);
                 }
-            } else if (((Function == 0x10) || (Function == 0x44)) && (Frame.Count == 9 + Frame[6]) && (Frame[6] == Num * 2) && (Index + Num <= 65536)) {
+            } else if (((Function == 0x10) || (Function == 0x44)) && (Frame.Count > 8) && (Frame.Count == 9 + Frame[6]) && (Frame[6] == Num * 2) && (Index + Num <= 65536)) {
                 for (int i = 0; i < Num; i++) {
                     Bank[Index + i] = (ushort)((Frame[7 + i * 2] << 8) | Frame[8 + i * 2]);
                 }
