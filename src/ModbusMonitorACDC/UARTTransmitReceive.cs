@@ -87,7 +87,7 @@ namespace Debug_UART {
                 }
             }
 
-            public void FIFO_Read_N(ref byte[] Durst, int Offset, int Len) {
+            public void FIFO_Read_N(ref byte[] Dest, int Offset, int Len) {
                 int Avail_Len = Avail_FIFO();
                 int Out_out, i;
 
@@ -101,14 +101,14 @@ namespace Debug_UART {
                     if (Out_out >= Len_FIFO) {
                         Out_out = 0;
                     }
-                    Durst[Offset + i - 1] = Data[Out_out];
+                    Dest[Offset + i - 1] = Data[Out_out];
                 }
                 Index_Out = Out_out;
             }
 
             public Byte FIFO_Read_One() {
                 int Out_out;
-                byte Durst;
+                byte Data_One;
 
                 if (1 > Avail_FIFO()) {
                     Cnt_Over_In = Cnt_Over_In + 1;
@@ -119,13 +119,13 @@ namespace Debug_UART {
                     if (Out_out >= Len_FIFO) {
                         Out_out = 0;
                     }
-                    Durst = Data[Out_out];
+                    Data_One = Data[Out_out];
                     Index_Out = Out_out;
-                    return Durst;
+                    return Data_One;
                 }
             }
 
-            public void FIFO_Watch_N(ref byte[] Durst, int Offset, int Len) {
+            public void FIFO_Watch_N(ref byte[] Dest, int Offset, int Len) {
                 int Avail_Len = Avail_FIFO();
                 int Out_out, i;
 
@@ -138,13 +138,13 @@ namespace Debug_UART {
                     if (Out_out >= Len_FIFO) {
                         Out_out = 0;
                     }
-                    Durst[Offset + i - 1] = Data[Out_out];
+                    Dest[Offset + i - 1] = Data[Out_out];
                 }
             }
 
             public Byte FIFO_Watch_One_Offset(int Offset) {
                 int Out_out;
-                byte Durst;
+                byte Data_One;
 
                 if ((Offset + 1) > Avail_FIFO()) {
                     return 0;
@@ -154,8 +154,8 @@ namespace Debug_UART {
                     if (Out_out >= Len_FIFO) {
                         Out_out = Out_out - Len_FIFO;
                     }
-                    Durst = Data[Out_out];
-                    return Durst;
+                    Data_One = Data[Out_out];
+                    return Data_One;
                 }
             }
         }
