@@ -359,8 +359,7 @@ namespace Debug_UART {
 
         public byte[] float2byte(float Data_In) {
             byte[] Data = new byte[4];
-            byte[] buf = new byte[4];
-            buf = System.BitConverter.GetBytes(Data_In);
+            byte[] buf = System.BitConverter.GetBytes(Data_In);
             Data[0] = buf[3];
             Data[1] = buf[2];
             Data[2] = buf[1];
