@@ -409,7 +409,7 @@ namespace Debug_UART {
             return System.BitConverter.ToUInt32(Data1, 0);
         }
         public void Run(int Period_mS, ref SerialPort Uart, ref string PrintOut) {
-            int i, L_SUM = 0, Len_Data_RX, CRC_RX;
+            int i, L_SUM = 0, Len_Data_RX, CRC_TX, CRC_RX;
             if (State == STATE.IDLE) { 
                 for (i = 0; i <= Index_CH_Max; i++) {
                     if ((Interface_TXRX[i].Req_TXRX == true) && (Interface_TXRX[i].Flag_TXRX_End == false)) {
@@ -435,9 +435,9 @@ namespace Debug_UART {
                         for (i = 0; i < Interface_TXRX[Index_CH].Frame_TX.Len_Data; i++) {
                             Buff[i + 1] = Interface_TXRX[Index_CH].Frame_TX.Data[i];
                         }
-                        Len_Data_RX = sCRC16N(Buff, 0, Interface_TXRX[Index_CH].Frame_TX.Len_Data + 1);
-                        Buff[Interface_TXRX[Index_CH].Frame_TX.Len_Data + 1] = (byte)(Len_Data_RX);
-                        Buff[Interface_TXRX[Index_CH].Frame_TX.Len_Data + 2] = (byte)(Len_Data_RX >> 8);
+                        CRC_TX = sCRC16N(Buff, 0, Interface_TXRX[Index_CH].Frame_TX.Len_Data + 1);
+                        Buff[Interface_TXRX[Index_CH].Frame_TX.Len_Data + 1] = (byte)(CRC_TX);
+                        Buff[Interface_TXRX[Index_CH].Frame_TX.Len_Data + 2] = (byte)(CRC_TX >> 8);
                         Uart.Write(Buff, 0, Interface_TXRX[Index_CH].Frame_TX.Len_Data + 3);
                         State = STATE.RX_DATA;
                         for (i = 0; i < Interface_TXRX[Index_CH].Frame_TX.Len_Data + 3; i++) {
