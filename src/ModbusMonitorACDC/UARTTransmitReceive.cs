@@ -409,7 +409,7 @@ namespace Debug_UART {
             return System.BitConverter.ToUInt32(Data1, 0);
         }
         public void Run(int Period_mS, ref SerialPort Uart, ref string PrintOut) {
-            int i, L_SUM = 0, Len_Data_RX, CRC_TX, CRC_RX;
+            int i, Len_Read = 0, Len_Data_RX, CRC_TX, CRC_RX;
             if (State == STATE.IDLE) { 
                 for (i = 0; i <= Index_CH_Max; i++) {
                     if ((Interface_TXRX[i].Req_TXRX == true) && (Interface_TXRX[i].Flag_TXRX_End == false)) {
@@ -452,13 +452,13 @@ namespace Debug_UART {
                             State = STATE.IDLE;
                             PrintOut += RX_RESULT.NOT_OPENED + "\n";
                         } else {
-                            L_SUM = Uart.BytesToRead;
-                            if (L_SUM > 0) {
-                                if (L_SUM > 4000) {
-                                    L_SUM = 4000;
+                            Len_Read = Uart.BytesToRead;
+                            if (Len_Read > 0) {
+                                if (Len_Read > 4000) {
+                                    Len_Read = 4000;
                                 }
-                                Uart.Read(Buff, 0, L_SUM);
-                                FIFO_State_RX.FIFO_Write_N(Buff, 0, L_SUM);
+                                Uart.Read(Buff, 0, Len_Read);
+                                FIFO_State_RX.FIFO_Write_N(Buff, 0, Len_Read);
                                 while (FIFO_State_RX.Avail_FIFO() >= 4) {
                                     if (FIFO_State_RX.FIFO_Watch_One_Offset(0) == Interface_TXRX[Index_CH].Frame_TX.Header.Addr ||
                                         (Interface_TXRX[Index_CH].Frame_TX.Header.Addr == 255)) {
